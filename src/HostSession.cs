@@ -38,8 +38,9 @@ namespace RemoteOne
         }
 
         /// <summary>
-        /// A network failure, a 5xx or a reply without events is retried after a short wait; 404 means the code is gone,
-        /// any other 4xx that the server refuses this host. Both end the session.
+        /// A network failure, a 5xx or a reply without events is retried after a short wait; 404
+        /// means the code is gone, any other 4xx that the server refuses this host. Both end the
+        /// session.
         /// </summary>
         public async Task RunAsync()
         {
