@@ -69,7 +69,6 @@ namespace RemoteOne
             }
             catch (Exception e)
             {
-                Ready = false;
                 Log.Warn("고속 엔진 사용 불가 → 기본 방식: {0}", e.Message);
             }
         }
