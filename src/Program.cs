@@ -87,8 +87,7 @@ namespace RemoteOne
                 {
                     Directory.CreateDirectory(Dir);
                     Assembly asm = Assembly.GetExecutingAssembly();
-                    var names = asm.GetManifestResourceNames();
-                    foreach (var rn in names)
+                    foreach (var rn in asm.GetManifestResourceNames())
                     {
                         if (!rn.StartsWith("ro/")) continue;
                         // "ro/wv2/x.dll" becomes "wv2\x.dll" under Dir.
